@@ -17,7 +17,12 @@ namespace BelneLin.Tests
 
         public ProgramTests() { OfficeInstaller.StartWord = delegate { return new Word.Application(); }; }
 
-        public void Dispose() { foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose(); }
+        public void Dispose()
+        {
+            foreach (Form form in Application.OpenForms.Cast<Form>().ToList()) form.Dispose();
+            foreach (var entry in Directory.CreateDirectory(Signatures).GetFileSystemInfos("Testsignatur *"))
+                if (entry is DirectoryInfo) ((DirectoryInfo)entry).Delete(true); else entry.Delete();
+        }
 
         static IEnumerable<Control> All(Control parent)
         {
@@ -55,7 +60,7 @@ namespace BelneLin.Tests
         [Fact]
         public void WindowInstallsThroughWord()
         {
-            var name = "Fenster " + Guid.NewGuid().ToString("N");
+            var name = "Testsignatur " + Guid.NewGuid().ToString("N");
             var form = Open(Data.File(Data.Profile(name)), "Bereit für die Einrichtung");
             ((Button)Find(form, Install)).PerformClick();
             Wait(form, "Gespeichert – bitte in Outlook prüfen");
@@ -78,7 +83,7 @@ namespace BelneLin.Tests
         [Fact]
         public void InstallKeepsEarlierSignatures()
         {
-            var name = "Muster " + Guid.NewGuid().ToString("N");
+            var name = "Testsignatur " + Guid.NewGuid().ToString("N");
             var first = OfficeInstaller.Install(Data.Profile(name));
             var second = OfficeInstaller.Install(Data.Profile(name));
 
