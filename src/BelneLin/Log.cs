@@ -5,7 +5,7 @@ using System.Text;
 namespace BelneLin
 {
     /// <summary>
-    /// Diagnose-Protokoll unter %LOCALAPPDATA%\AWO\Signaturassistent\log.txt.
+    /// Diagnose-Protokoll unter %LOCALAPPDATA%\LANDAREN\Signaturassistent\log.txt.
     /// Ab 512 KB wird die Datei nach log-alt.txt verschoben.
     /// </summary>
     public static class Log
