@@ -85,10 +85,11 @@ namespace BelneLin
         {
             if (error == null) return "";
             var text = error.GetType().Name + ": " + error.Message;
-            if (error is System.Runtime.InteropServices.COMException)
+            var comError = error as System.Runtime.InteropServices.COMException;
+            if (comError != null)
             {
                 string hint = null;
-                switch ((uint)((System.Runtime.InteropServices.COMException)error).ErrorCode)
+                switch ((uint)comError.ErrorCode)
                 {
                     case 0x80010105: hint = "Office meldet Überlastung – den Versuch erneut ausführen."; break;
                     case 0x80010114: hint = "Word oder Outlook wurde im Hintergrund unerwartet beendet."; break;
