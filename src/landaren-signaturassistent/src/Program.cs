@@ -214,8 +214,7 @@ namespace BelneLin
                 }
                 catch (Exception error)
                 {
-                    string detail = Log.Describe(error);
-                    failureDetails = detail + "\r\n\r\nProtokolldatei: " + Log.FilePath;
+                    failureDetails = Log.Describe(error) + "\r\n\r\nProtokolldatei: " + Log.FilePath;
                     Invoke(new Action(delegate
                     {
                         title.Text = "Die Einrichtung braucht Ihre Hilfe";
